@@ -1,0 +1,7 @@
+namespace UniversalFanControl.Lib.Generic.Utils;
+
+public enum EcOperationType
+{
+    Read,
+    Write
+}
