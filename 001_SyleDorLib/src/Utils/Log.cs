@@ -14,6 +14,6 @@ public class Log
 
     public void Trace(string message, Exception? ex = null)
     {
-        Console.Error.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{(ex == null ? "" : $" {ex}")}");
+        Console.Error.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{(ex == null ? "" : $" {ex.GetType().Name}: {ex.Message}")}");
     }
 }

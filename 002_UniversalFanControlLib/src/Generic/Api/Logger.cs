@@ -23,6 +23,6 @@ public static class Logger
     private static void Write(LogLevel level, string message, Exception? ex = null)
     {
         if (level < Level) return;
-        Console.Error.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}{(ex == null ? "" : $" {ex}")}");
+        Console.Error.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}{(ex == null ? "" : $" {ex.GetType().Name}: {ex.Message}")}");
     }
 }
