@@ -116,7 +116,7 @@ internal class HwmonHardware : IHardware
         Name = name;
         Sensors = Directory.GetFiles(folder, "temp*_input").Order().Select(input =>
         {
-            string label = input.Replace("_input", "_label");
+            string label = input[..^"_input".Length] + "_label";
             return new HwmonSensor(File.Exists(label) ? File.ReadAllText(label).Trim() : Path.GetFileName(input), input);
         }).ToArray();
         Update();

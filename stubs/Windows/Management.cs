@@ -56,14 +56,7 @@ public class ManagementObject(JsonObject properties)
 {
     public object? this[string propertyName] => properties[propertyName] switch
     {
-        JsonObject typed when typed.Count == 1 => typed.First() switch
-        {
-            var (type, value) when type.Equals("UInt16", StringComparison.OrdinalIgnoreCase) => value!.GetValue<ushort>(),
-            var (type, value) when type.Equals("UInt32", StringComparison.OrdinalIgnoreCase) => value!.GetValue<uint>(),
-            var (type, value) when type.Equals("UInt64", StringComparison.OrdinalIgnoreCase) => value!.GetValue<ulong>(),
-            var (type, value) when type.Equals("DateTime", StringComparison.OrdinalIgnoreCase) => DateTime.Parse(value!.GetValue<string>(), CultureInfo.InvariantCulture),
-            var (type, _) => throw new NotSupportedException($"WMI type {type}")
-        },
+        JsonObject typed when typed.Count == 1 => TypedValue(typed.First().Key, typed.First().Value!),
         JsonValue value => value.GetValueKind() switch
         {
             JsonValueKind.True or JsonValueKind.False => value.GetValue<bool>(),
@@ -71,5 +64,14 @@ public class ManagementObject(JsonObject properties)
             _ => value.GetValue<int>()
         },
         _ => null
+    };
+
+    private static object TypedValue(string type, JsonNode value) => type.ToUpperInvariant() switch
+    {
+        "UINT16" => value.GetValue<ushort>(),
+        "UINT32" => value.GetValue<uint>(),
+        "UINT64" => value.GetValue<ulong>(),
+        "DATETIME" => DateTime.Parse(value.GetValue<string>(), CultureInfo.InvariantCulture),
+        _ => throw new NotSupportedException($"WMI type {type}")
     };
 }
