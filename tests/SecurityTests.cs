@@ -43,6 +43,7 @@ public class SecurityTests
 
     [Theory]
     [InlineData("protected", "域网络防火墙 Good 已启用，默认入站规则: 阻止; 专用网络防火墙 Good 已启用，默认入站规则: 允许; 公用网络防火墙 Error 防火墙未启用")]
+    [InlineData("exposed", "专用网络防火墙 Good 已启用，默认入站规则: 未配置")]
     [InlineData("", "")]
     public async Task FirewallProtection(string machine, string expected) =>
         Assert.Equal(expected, await Check(machine, _service.GetFirewallProtectionAsync));
@@ -82,6 +83,7 @@ public class SecurityTests
     [Theory]
     [InlineData("protected", "最近威胁 Good 已清理 (2026-12-01 08:30)")]
     [InlineData("", "保护历史 Good 近期未检测到威胁")]
+    [InlineData("missing", "保护历史 Unknown 无法获取状态")]
     public async Task ProtectionHistory(string machine, string expected) =>
         Assert.Equal(expected, await Check(machine, _service.GetProtectionHistoryAsync));
 }

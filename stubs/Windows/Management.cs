@@ -49,8 +49,9 @@ public class ManagementObjectCollection(List<ManagementObject> objects) : IEnume
 }
 
 /// <summary>
-/// One instance. true/false are bool, text is string, a whole number is int, and {"UInt16": 1},
-/// {"UInt32": 3}, {"UInt64": 5000000000} or {"DateTime": "2026-12-01T08:30:00"} give those types.
+/// One instance. true/false are bool, text is string (a datetime too, as WMI gives it), a whole
+/// number is int, and {"UInt16": 1}, {"UInt32": 3}, {"UInt64": 5000000000} or {"UInt32[]": [1, 2]}
+/// give those types.
 /// </summary>
 public class ManagementObject(JsonObject properties)
 {
@@ -71,7 +72,21 @@ public class ManagementObject(JsonObject properties)
         "UINT16" => value.GetValue<ushort>(),
         "UINT32" => value.GetValue<uint>(),
         "UINT64" => value.GetValue<ulong>(),
-        "DATETIME" => DateTime.Parse(value.GetValue<string>(), CultureInfo.InvariantCulture),
+        "UINT32[]" => value.AsArray().Select(item => item!.GetValue<uint>()).ToArray(),
         _ => throw new NotSupportedException($"WMI type {type}")
     };
+}
+
+public static class ManagementDateTimeConverter
+{
+    /// <summary>
+    /// Reads a DMTF datetime, yyyyMMddHHmmss.ffffff and the offset from UTC in minutes
+    /// ("20261201083000.000000+060"), as local time.
+    /// </summary>
+    public static DateTime ToDateTime(string dmtfDate)
+    {
+        var time = DateTime.ParseExact(dmtfDate[..21], "yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture);
+        var offset = TimeSpan.FromMinutes(int.Parse(dmtfDate[21..], CultureInfo.InvariantCulture));
+        return new DateTimeOffset(time, offset).LocalDateTime;
+    }
 }

@@ -209,7 +209,7 @@ public class WindowsSecurityService
 
                 var status = enabled ? SecurityStatus.Good : SecurityStatus.Error;
                 var statusText = enabled 
-                    ? $"已启用，默认入站规则: {(defaultInbound == 0 ? "阻止" : "允许")}"
+                    ? $"已启用，默认入站规则: {(defaultInbound switch { 4 => "阻止", 2 => "允许", _ => "未配置" })}"
                     : "防火墙未启用";
 
                 string displayName = name switch
@@ -257,12 +257,13 @@ public class WindowsSecurityService
         try
         {
             // SmartScreen 状态
+            // SmartScreenEnabled is a value of the Explorer key; without it SmartScreen is on.
             using var key = Registry.LocalMachine.OpenSubKey(
-                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\SmartScreenEnabled");
+                @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer");
 
-            if (key != null)
+            var value = key?.GetValue("SmartScreenEnabled")?.ToString();
+            if (value != null)
             {
-                var value = key.GetValue(null)?.ToString() ?? "Off";
                 bool enabled = !string.Equals(value, "Off", StringComparison.OrdinalIgnoreCase);
 
                 string statusText = !enabled ? "已关闭" : value switch
@@ -515,16 +516,19 @@ public class WindowsSecurityService
         try
         {
             var searcher = new ManagementObjectSearcher(@"root\Microsoft\Windows\DeviceGuard",
-                "SELECT * FROM DevicGuard_Monitor");
+                "SELECT * FROM Win32_DeviceGuard");
             
             var results = await Task.Run(() => searcher.Get().Cast<ManagementObject>().ToList()).ConfigureAwait(false);
 
             if (results.Count > 0)
             {
                 var monitor = results[0];
-                bool vbsEnabled = (bool?)monitor["VirtualizationBasedSecurityStatus"] ?? false;
-                bool vbsRunning = (bool?)monitor["VirtualizationBasedSecurityRunning"] ?? false;
-                bool credentialGuard = (bool?)monitor["CredentialGuardStatus"] ?? false;
+                // VirtualizationBasedSecurityStatus: 0 off, 1 enabled but not running, 2 running.
+                // SecurityServicesRunning lists the running services, 1 being Credential Guard.
+                uint vbsStatus = (uint?)monitor["VirtualizationBasedSecurityStatus"] ?? 0;
+                bool vbsEnabled = vbsStatus >= 1;
+                bool vbsRunning = vbsStatus == 2;
+                bool credentialGuard = ((uint[]?)monitor["SecurityServicesRunning"])?.Contains(1u) ?? false;
 
                 if (vbsEnabled && vbsRunning)
                 {
@@ -554,13 +558,15 @@ public class WindowsSecurityService
                 "未启用"
             );
         }
-        catch
+        catch (Exception ex)
         {
+            if (Log.Instance.IsTraceEnabled)
+                Log.Instance.Trace($"检查 VBS 失败", ex);
             return new SecurityItem(
                 "虚拟化安全",
                 "基于虚拟化的安全(VBS)",
-                SecurityStatus.Warning,
-                "未启用"
+                SecurityStatus.Unknown,
+                "无法检测"
             );
         }
     }
@@ -674,8 +680,8 @@ public class WindowsSecurityService
             return new SecurityItem(
                 "Windows Update",
                 "系统更新状态",
-                SecurityStatus.Good,
-                "状态正常"
+                SecurityStatus.Unknown,
+                "无法检测"
             );
         }
     }
@@ -820,11 +826,12 @@ public class WindowsSecurityService
 
             if (results.Count > 0)
             {
-                var latest = results.OrderByDescending(r => (DateTime?)r["DetectionTime"]).FirstOrDefault();
+                // WMI gives datetimes as DMTF strings (yyyymmddHHMMSS.mmmmmmsUUU).
+                var latest = results.OrderByDescending(r => ManagementDateTimeConverter.ToDateTime((string)r["DetectionTime"])).FirstOrDefault();
                 if (latest != null)
                 {
                     string threatName = (string)latest["ThreatName"] ?? "未知威胁";
-                    DateTime? detectionTime = (DateTime?)latest["DetectionTime"];
+                    DateTime? detectionTime = ManagementDateTimeConverter.ToDateTime((string)latest["DetectionTime"]);
                     ushort action = (ushort?)latest["DetectionType"] ?? 0;
 
                     string actionText = action switch
@@ -860,8 +867,8 @@ public class WindowsSecurityService
             items.Add(new SecurityItem(
                 "保护历史",
                 "Windows Defender 保护历史记录",
-                SecurityStatus.Good,
-                "近期未检测到威胁"
+                SecurityStatus.Unknown,
+                "无法获取状态"
             ));
         }
 
