@@ -40,4 +40,38 @@ public class FanControlTests
         Assert.False(fanControl.IsInitialized());
         Assert.Equal(0, fanControl.GetCtr(0x1806));
     }
+
+    [Fact]
+    public void FailedDriverAccessReadsZeroInsteadOfBlocking()
+    {
+        var fanControl = new FanControl { EcAddrPort = 0x60, EcDataPort = 0x64 }; // ports the driver refuses
+        try
+        {
+            Assert.True(fanControl.InitiliazeFanControl());
+            var read = Task.Run(() => fanControl.GetCtr(0x1806));
+            Assert.True(read.Wait(5000));
+            Assert.Equal(0, read.Result);
+        }
+        finally
+        {
+            fanControl.Cleanup();
+        }
+    }
+
+    [Fact]
+    public void StartsAfterTheMutexHolderEndedWithoutReleasingIt()
+    {
+        var holder = new Thread(() => new Mutex(false, "Global\\UniversalFanControl_EcAccessMutex").WaitOne());
+        holder.Start();
+        holder.Join();
+        var fanControl = new FanControl();
+        try
+        {
+            Assert.True(fanControl.InitiliazeFanControl());
+        }
+        finally
+        {
+            fanControl.Cleanup();
+        }
+    }
 }

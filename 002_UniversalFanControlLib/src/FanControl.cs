@@ -39,8 +39,14 @@ public class FanControl : IDisposable
             if (!_hasMutex)
             {
                 Logger.Error("Failed to acquire EC mutex. Another instance is likely running.");
+                _ecMutex.Dispose();
                 return false;
             }
+        }
+        catch (AbandonedMutexException)
+        {
+            // A holder that ended without releasing hands the mutex to this wait.
+            _hasMutex = true;
         }
         catch (Exception ex)
         {
@@ -70,11 +76,12 @@ public class FanControl : IDisposable
         Logger.Info("EC Worker Thread started.");
         while (_ecWorkerRunning)
         {
+            EcOperation? op = null;
             try
             {
                 // Blocks until an operation arrives, so one thread performs every port access in
                 // queue order and address/data pairs from different callers never interleave.
-                var op = _ecQueue.Take();
+                op = _ecQueue.Take();
                 switch (op.Type)
                 {
                     case EcOperationType.Read:
@@ -87,10 +94,11 @@ public class FanControl : IDisposable
                 // Fixed pause between controller accesses; the waiting caller is released only
                 // after it, so back-to-back requests are spaced at least 5 ms apart.
                 Thread.Sleep(5);
-                op.CompletionEvent.Set();
             }
             catch (InvalidOperationException) { break; } // CompleteAdding called
             catch (Exception ex) { Logger.Error("EC Worker error", ex); }
+            // A failed access releases its caller too; a read then gives 0.
+            finally { op?.CompletionEvent.Set(); }
         }
     }
 
@@ -177,6 +185,7 @@ public class FanControl : IDisposable
             // throws.
             _ecMutex?.ReleaseMutex();
         }
+        _ecMutex?.Dispose();
 
         if (PawnIO.IsInitialized)
         {

@@ -85,16 +85,20 @@ public class SensorsController : ISensorsProvider
                         _cpuTempSensor = _cpuHardware.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Temperature && (s.Name.Contains("Package") || s.Name.Contains("Core")));
                     }
                     
-                    if (_gpuHardware != null)
+                    // The discrete AMD GPU is the fallback when no NVIDIA GPU or sensor is found.
+                    if (_gpuHardware != null || _amdGpuHardware != null)
                     {
-                        _gpuHardware.Update();
-                        _gpuTempSensor = _gpuHardware.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Temperature && (s.Name.Contains("Core") || s.Name.Contains("Junction")))
+                        _gpuHardware?.Update();
+                        _amdGpuHardware?.Update();
+                        _gpuTempSensor = _gpuHardware?.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Temperature && (s.Name.Contains("Core") || s.Name.Contains("Junction")))
                                         ?? _amdGpuHardware?.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Temperature && (s.Name.Contains("Core") || s.Name.Contains("Junction")));
                     }
                     
                     // Needs a CPU or NVIDIA GPU. Memory sensors alone do not count. Temperature
                     // sensors may still be null, and their getters then return 0.
                     _initialized = _cpuHardware != null || _gpuHardware != null;
+                    // Closed when not enough was found, so a retry opens the computer afresh.
+                    if (!_initialized) Close();
                     return _initialized;
                 }
                 catch
