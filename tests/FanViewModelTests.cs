@@ -102,4 +102,19 @@ public class FanViewModelTests
         Assert.Equal(source.RampUpThresholds, target.RampUpThresholds);
         Assert.Equal(source.RampDownThresholds, target.RampDownThresholds);
     }
+
+    [Fact]
+    public void CurveThatCannotBeWrittenOrReadThrowsAndLeavesTheCurve()
+    {
+        var vm = ViewModel(new FanControl());
+        var before = vm.CurveNodes.Select(n => (n.Temperature, n.TargetPercent)).ToList();
+        Assert.ThrowsAny<IOException>(() => vm.ExportCurve(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "curve.json")));
+
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, """{ "CurveNodes": [ { "Temperature": 30, "TargetPercent": 10 }, { "Temperature": 60 } ], "RampUpThresholds": [1] }""");
+        Assert.ThrowsAny<Exception>(() => vm.ImportCurve(path));
+        File.Delete(path);
+        Assert.Equal(before, vm.CurveNodes.Select(n => (n.Temperature, n.TargetPercent)));
+        Assert.Empty(vm.RampUpThresholds);
+    }
 }

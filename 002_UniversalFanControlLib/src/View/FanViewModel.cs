@@ -395,7 +395,11 @@ public ICommand RemovePointCommand { get; private set; }
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented);
                 File.WriteAllText(filePath, json);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger.Error($"Failed to export the curve of {Name}", ex);
+                throw;
+            }
         }
 
         public void ImportCurve(string filePath)
@@ -406,18 +410,18 @@ public ICommand RemovePointCommand { get; private set; }
                 {
                     string json = File.ReadAllText(filePath);
                     dynamic? data = Newtonsoft.Json.JsonConvert.DeserializeObject(json);
+                    // The whole file is read before anything is replaced, so a file that cannot be
+                    // read leaves the curve and the thresholds as they were.
+                    List<CurveNode>? nodes = null;
                     if (data?.CurveNodes != null)
                     {
-                        // Each Add below fires CollectionChanged, so the controller is rebuilt
-                        // once per imported node. InitializeController at the end then rebuilds it
-                        // once more and also rereads CTR.
-                        CurveNodes.Clear();
+                        nodes = new List<CurveNode>();
                         // Nodes are added in file order without sorting. The neighbour clamping
                         // runs only when a node property changes, so an unordered file keeps its
                         // order.
                         foreach (var node in data.CurveNodes)
                         {
-                            CurveNodes.Add(new CurveNode 
+                            nodes.Add(new CurveNode 
                             { 
                                 Temperature = (float)node.Temperature, 
                                 TargetPercent = (int)node.TargetPercent 
@@ -427,16 +431,31 @@ public ICommand RemovePointCommand { get; private set; }
                     
                     // Missing threshold arrays leave the current values unchanged rather than
                     // clearing them.
-                    if (data?.RampUpThresholds != null)
-                        RampUpThresholds = data.RampUpThresholds.ToObject<int[]>() ?? Array.Empty<int>();
-                        
-                    if (data?.RampDownThresholds != null)
-                        RampDownThresholds = data.RampDownThresholds.ToObject<int[]>() ?? Array.Empty<int>();
+                    int[] rampUpThresholds = data?.RampUpThresholds != null
+                        ? data.RampUpThresholds.ToObject<int[]>() ?? Array.Empty<int>() : RampUpThresholds;
+                    int[] rampDownThresholds = data?.RampDownThresholds != null
+                        ? data.RampDownThresholds.ToObject<int[]>() ?? Array.Empty<int>() : RampDownThresholds;
+
+                    if (nodes != null)
+                    {
+                        // Each Add below fires CollectionChanged, so the controller is rebuilt
+                        // once per imported node. InitializeController at the end then rebuilds it
+                        // once more and also rereads CTR.
+                        CurveNodes.Clear();
+                        foreach (var node in nodes)
+                            CurveNodes.Add(node);
+                    }
+                    RampUpThresholds = rampUpThresholds;
+                    RampDownThresholds = rampDownThresholds;
 
                     InitializeController();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger.Error($"Failed to import a curve into {Name}", ex);
+                throw;
+            }
         }
 
         public void StartLoop()
