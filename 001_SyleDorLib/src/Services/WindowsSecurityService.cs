@@ -77,7 +77,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取病毒防护状态失败", ex);
+                Log.Instance.Trace("获取病毒防护状态失败", ex);
             items.Add(new SecurityItem(
                 "实时防护",
                 "Windows Defender 防病毒",
@@ -109,7 +109,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取帐户防护状态失败", ex);
+                Log.Instance.Trace("获取帐户防护状态失败", ex);
             items.Add(new SecurityItem(
                 "Windows Hello",
                 "生物识别登录",
@@ -173,7 +173,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"检查 Windows Hello 失败", ex);
+                Log.Instance.Trace("检查 Windows Hello 失败", ex);
             return new SecurityItem(
                 "账号检测",
                 "生物识别登录",
@@ -231,7 +231,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取防火墙状态失败", ex);
+                Log.Instance.Trace("获取防火墙状态失败", ex);
             items.Add(new SecurityItem(
                 "防火墙",
                 "Windows Defender 防火墙",
@@ -294,7 +294,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取 SmartScreen 状态失败", ex);
+                Log.Instance.Trace("获取 SmartScreen 状态失败", ex);
             items.Add(new SecurityItem(
                 "SmartScreen",
                 "Microsoft Defender SmartScreen",
@@ -331,7 +331,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取 Exploit 保护状态失败", ex);
+                Log.Instance.Trace("获取 Exploit 保护状态失败", ex);
             items.Add(new SecurityItem(
                 "Exploit 保护",
                 "系统级漏洞利用防护",
@@ -363,7 +363,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取 Secure Boot 状态失败", ex);
+                Log.Instance.Trace("获取 Secure Boot 状态失败", ex);
             items.Add(new SecurityItem(
                 "安全启动",
                 "Secure Boot",
@@ -381,7 +381,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取 TPM 状态失败", ex);
+                Log.Instance.Trace("获取 TPM 状态失败", ex);
             items.Add(new SecurityItem(
                 "TPM",
                 "受信任的平台模块",
@@ -399,7 +399,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取 VBS 状态失败", ex);
+                Log.Instance.Trace("获取 VBS 状态失败", ex);
             items.Add(new SecurityItem(
                 "虚拟化安全",
                 "基于虚拟化的安全(VBS)",
@@ -442,7 +442,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"检查 Secure Boot 失败", ex);
+                Log.Instance.Trace("检查 Secure Boot 失败", ex);
             return new SecurityItem(
                 "安全启动",
                 "Secure Boot",
@@ -486,7 +486,7 @@ public class WindowsSecurityService
                         "TPM",
                         "受信任的平台模块",
                         SecurityStatus.Warning,
-                        $"TPM 未启用或未激活"
+                        "TPM 未启用或未激活"
                     );
                 }
             }
@@ -501,7 +501,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"检查 TPM 失败", ex);
+                Log.Instance.Trace("检查 TPM 失败", ex);
             return new SecurityItem(
                 "TPM",
                 "受信任的平台模块",
@@ -561,7 +561,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"检查 VBS 失败", ex);
+                Log.Instance.Trace("检查 VBS 失败", ex);
             return new SecurityItem(
                 "虚拟化安全",
                 "基于虚拟化的安全(VBS)",
@@ -591,7 +591,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取 Windows Update 状态失败", ex);
+                Log.Instance.Trace("获取 Windows Update 状态失败", ex);
             items.Add(new SecurityItem(
                 "Windows Update",
                 "系统更新状态",
@@ -609,7 +609,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取存储状态失败", ex);
+                Log.Instance.Trace("获取存储状态失败", ex);
             items.Add(new SecurityItem(
                 "存储空间",
                 "磁盘空间状态",
@@ -648,7 +648,7 @@ public class WindowsSecurityService
                     "Windows Update",
                     "系统更新状态",
                     SecurityStatus.Warning,
-                    $"有可用更新"
+                    "有可用更新"
                 );
             }
 
@@ -676,7 +676,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"检查 Windows Update 失败", ex);
+                Log.Instance.Trace("检查 Windows Update 失败", ex);
             return new SecurityItem(
                 "Windows Update",
                 "系统更新状态",
@@ -733,7 +733,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"检查存储状态失败", ex);
+                Log.Instance.Trace("检查存储状态失败", ex);
             return new SecurityItem(
                 "存储空间",
                 "磁盘空间状态",
@@ -794,7 +794,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取家庭安全状态失败", ex);
+                Log.Instance.Trace("获取家庭安全状态失败", ex);
             items.Add(new SecurityItem(
                 "家庭安全",
                 "Microsoft 家庭安全",
@@ -863,7 +863,7 @@ public class WindowsSecurityService
         catch (Exception ex)
         {
             if (Log.Instance.IsTraceEnabled)
-                Log.Instance.Trace($"获取保护历史失败", ex);
+                Log.Instance.Trace("获取保护历史失败", ex);
             items.Add(new SecurityItem(
                 "保护历史",
                 "Windows Defender 保护历史记录",
