@@ -134,8 +134,8 @@ public class WindowsSecurityService
             using var key = Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\WinBio\CredentialProvider\Accounts");
             
-            bool passwordExists = key?.GetSubKeyNames().Length > 0;
-            if (passwordExists && tpmEnabled)
+            bool helloConfigured = key?.GetSubKeyNames().Length > 0;
+            if (helloConfigured && tpmEnabled)
             {
                 return new SecurityItem(
                     "账号检测",
@@ -144,7 +144,7 @@ public class WindowsSecurityService
                     "已设置，TPM 可用"
                 );
             }
-            else if (passwordExists)
+            else if (helloConfigured)
             {
                 return new SecurityItem(
                     "账号检测",
@@ -420,8 +420,7 @@ public class WindowsSecurityService
 
             if (key != null)
             {
-                object? enabled = key.GetValue("UEFISecureBootEnabled");
-                if (enabled != null && enabled is int val && val == 1)
+                if (key.GetValue("UEFISecureBootEnabled") is 1)
                 {
                     return new SecurityItem(
                         "安全启动",
@@ -522,13 +521,13 @@ public class WindowsSecurityService
 
             if (results.Count > 0)
             {
-                var monitor = results[0];
+                var deviceGuard = results[0];
                 // VirtualizationBasedSecurityStatus: 0 off, 1 enabled but not running, 2 running.
                 // SecurityServicesRunning lists the running services, 1 being Credential Guard.
-                uint vbsStatus = (uint?)monitor["VirtualizationBasedSecurityStatus"] ?? 0;
+                uint vbsStatus = (uint?)deviceGuard["VirtualizationBasedSecurityStatus"] ?? 0;
                 bool vbsEnabled = vbsStatus >= 1;
                 bool vbsRunning = vbsStatus == 2;
-                bool credentialGuard = ((uint[]?)monitor["SecurityServicesRunning"])?.Contains(1u) ?? false;
+                bool credentialGuard = ((uint[]?)deviceGuard["SecurityServicesRunning"])?.Contains(1u) ?? false;
 
                 if (vbsEnabled && vbsRunning)
                 {
