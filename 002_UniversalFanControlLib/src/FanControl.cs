@@ -108,7 +108,7 @@ public class FanControl : IDisposable
         byte highByte = QueueEcRead(fanHighReg);
         // The high register supplies bits 8-15 and the low register bits 0-7, forming one 16-bit
         // count.
-        ushort count = (ushort)((highByte & 0xFF) << 8 | lowByte);
+        ushort count = (ushort)(highByte << 8 | lowByte);
 
         // A zero count would divide by zero below, so it is reported as a stopped fan.
         if (count == 0)
