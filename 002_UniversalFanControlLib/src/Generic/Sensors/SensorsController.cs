@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using LibreHardwareMonitor.Hardware;
@@ -32,7 +35,7 @@ public class SensorsController : ISensorsProvider
     private ISensor _cpuTempSensor;
     private ISensor _gpuTempSensor;
     private ISensor _memTempSensor;
-    private readonly System.Collections.Generic.List<ISensor> _memoryTempSensors = new();
+    private readonly List<ISensor> _memoryTempSensors = new();
     private readonly Lock _lock = new();
     private bool _initialized;
 
@@ -64,7 +67,7 @@ public class SensorsController : ISensorsProvider
                     _computer.Open();
                     
                     _cpuHardware = _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.Cpu);
-                    _amdGpuHardware = _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.GpuAmd && !System.Text.RegularExpressions.Regex.IsMatch(h.Name, REGEX_AMD_GPU_INTEGRATED, System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+                    _amdGpuHardware = _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.GpuAmd && !Regex.IsMatch(h.Name, REGEX_AMD_GPU_INTEGRATED, RegexOptions.IgnoreCase));
                     _gpuHardware = _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.GpuNvidia);
                     
                     foreach (var hw in _computer.Hardware.Where(h => h.HardwareType == HardwareType.Memory))
@@ -134,12 +137,12 @@ public class SensorsController : ISensorsProvider
     public float GetCpuTemperature()
     {
         // Returns 0 both when no sensor was found and when it has no reading yet.
-        return (float)(_cpuTempSensor?.Value ?? 0);
+        return _cpuTempSensor?.Value ?? 0;
     }
 
     public float GetGpuTemperature()
     {
-        return (float)(_gpuTempSensor?.Value ?? 0);
+        return _gpuTempSensor?.Value ?? 0;
     }
 
     /// <summary>
@@ -164,7 +167,7 @@ public class SensorsController : ISensorsProvider
             if (sensor.Value.HasValue)
             {
                 hasValue = true;
-                float temp = (float)sensor.Value.Value;
+                float temp = sensor.Value.Value;
                 if (temp > maxTemp)
                 {
                     maxTemp = temp;
@@ -207,15 +210,15 @@ public class SensorsController : ISensorsProvider
             // GetValue returns null for a missing key, and `as string` turns a non-string value
             // into null.
             string installPath = Registry.GetValue(REG_KEY_PAWN_IO, REG_VAL_INSTALL_LOC, null) as string;
-            if (!string.IsNullOrEmpty(installPath) && System.IO.Directory.Exists(installPath))
+            if (!string.IsNullOrEmpty(installPath) && Directory.Exists(installPath))
                 return true;
 
             installPath = Registry.GetValue(REG_KEY_PAWN_IO_WOW64, REG_VAL_INSTALL_DIR, null) as string;
-            if (!string.IsNullOrEmpty(installPath) && System.IO.Directory.Exists(installPath))
+            if (!string.IsNullOrEmpty(installPath) && Directory.Exists(installPath))
                 return true;
 
-            installPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), FOLDER_PAWN_IO);
-            return System.IO.Directory.Exists(installPath);
+            installPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), FOLDER_PAWN_IO);
+            return Directory.Exists(installPath);
         }
         catch
         {
