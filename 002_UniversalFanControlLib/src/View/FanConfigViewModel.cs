@@ -81,7 +81,7 @@ namespace UniversalFanControl.Lib.View
                     {
                         cleaned = cleaned.Substring(2);
                     }
-                    PwmRegister = int.Parse(cleaned, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                    PwmRegister = int.Parse(cleaned, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                 }
                 catch { /* Ignore parse errors */ }
             }
@@ -104,7 +104,7 @@ namespace UniversalFanControl.Lib.View
                     {
                         cleaned = cleaned.Substring(2);
                     }
-                    RpmLowRegister = int.Parse(cleaned, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                    RpmLowRegister = int.Parse(cleaned, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                 }
                 catch { }
             }
@@ -127,7 +127,7 @@ namespace UniversalFanControl.Lib.View
                     {
                         cleaned = cleaned.Substring(2);
                     }
-                    RpmHighRegister = int.Parse(cleaned, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                    RpmHighRegister = int.Parse(cleaned, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                 }
                 catch { }
             }
