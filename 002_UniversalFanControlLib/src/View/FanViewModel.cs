@@ -320,7 +320,7 @@ namespace UniversalFanControl.Lib.View
         }
 
         public ICommand AddPointCommand { get; private set; }
-public ICommand RemovePointCommand { get; private set; }
+        public ICommand RemovePointCommand { get; private set; }
 
         private void AddPoint()
         {
@@ -348,7 +348,7 @@ public ICommand RemovePointCommand { get; private set; }
             // The CTR value is read only here, not in RebuildController. It becomes MaxPwm in the
             // config and is the divisor for the percentage in the log. A zero reading gives an
             // infinite or NaN percentage in the log.
-            _ctrValue = _writer.GetCtr(6145);
+            _ctrValue = _writer.GetCtr(0x1801);
 
             _fanController = new FanCurveController(CreateConfig(), msg => Logger.Debug($"[{Name} Engine] {msg}"));
             _fanController.SetCurve(CurveNodes);
@@ -477,28 +477,23 @@ public ICommand RemovePointCommand { get; private set; }
                     Logger.Debug($"Starting control loop iteration for {Name}");
                     await _sensors.UpdateAsync();
 
-                    // 1 Get Temp
                     float rawTemp = GetTemperatureForSource();
                     // Handle invalid temp (sentinel value)
                     if (rawTemp < 0) rawTemp = 0;
                     Logger.Debug($"{Name}: Temperature = {rawTemp}°C");
 
-                    // 2 Get RPM (only if writer is available)
                     int rawRpm = 0;
                     if (_writer != null && _writer.IsInitialized()) {
                         rawRpm = _writer.GetFanRpm((ushort)RpmRegisterLow, (ushort)RpmRegisterHigh);
                     }
                     Logger.Debug($"{Name}: RPM = {rawRpm}");
 
-                    // 2.5 Apply Forced Min
                     int effectiveIndex = Math.Max(_fanController?.CalculatedIndex ?? 0, _forcedMinIndex); 
                     Logger.Debug($"{Name}: Calculated index = {_fanController?.CalculatedIndex ?? 0}, Forced min index = {_forcedMinIndex}, Effective index = {effectiveIndex}");
                     
                     // The curve is passed to the controller again on every tick, so edits made in
                     // the UI take effect by the next iteration even when no rebuild event fired.
                     if (_fanController != null) _fanController.SetCurve(CurveNodes); // Sync curve points from UI
-                    // 3 Update Curve (Calculate Target PWM)
-                    // Update(temp, forcedMinIndex)
                     byte? baseTargetPwm = _fanController?.Update(rawTemp, _forcedMinIndex);
                     
                     // A null result means the controller chose not to change the fan this tick.
@@ -520,7 +515,6 @@ public ICommand RemovePointCommand { get; private set; }
                     byte targetPwm = baseTargetPwm.Value;
                     Logger.Debug($"{Name}: [Legion Mode] Update returned {targetPwm}. Writing to fan.");
 
-                    // 4 Apply Write
                     Logger.Debug($"{Name}: Setting PWM to {targetPwm} ({(float)targetPwm / _ctrValue * 100f:F1}%)");
                     
                     if (_writer != null && _writer.IsInitialized()) 
